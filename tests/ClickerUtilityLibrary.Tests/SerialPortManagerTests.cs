@@ -110,7 +110,10 @@ namespace ClickerUtilityLibrary.Tests
                 {
                     packets.Add(packet);
                 }
-                Thread.Sleep(packet == null ? 50 : 0);
+                else
+                {
+                    Thread.Sleep(50);
+                }
             }
 
             Assert.Equal(new[] { valid, badCheck, badHeader, split }, packets.Select(p => p.RawPacket.Take(p.Length).ToArray()));
