@@ -223,13 +223,13 @@ namespace ClickerUtilityLibrary.Comm
         /// <param name="e"></param>
 		void mSerialPort_DataReceived(object sender, SerialDataReceivedEventArgs e)
 		{
-            // Allocates a scratch array the size of the whole driver read buffer on every event;
-            // Read returns only the bytes available, reported by readLen.
-            byte[] tempArr = new byte[mSerialPort.ReadBufferSize];
-            int readLen = mSerialPort.Read(tempArr, 0, tempArr.Length);
-
             try
             {
+                // Allocates a scratch array the size of the whole driver read buffer on every event;
+                // Read returns only the bytes available, reported by readLen.
+                byte[] tempArr = new byte[mSerialPort.ReadBufferSize];
+                int readLen = mSerialPort.Read(tempArr, 0, tempArr.Length);
+
                 lock (mReadBufferLock)
                 {
                     for (int i = 0; i < readLen; i++)
