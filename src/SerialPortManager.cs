@@ -34,11 +34,12 @@ namespace ClickerUtilityLibrary.Comm
             {
                 if (instance == null)
                 {
-                    // The null check is not repeated inside the lock, so two threads racing on
-                    // first access can each build an instance.
                     lock (spHandler)
                     {
-                        instance = new SerialPortManager();
+                        if (instance == null)
+                        {
+                            instance = new SerialPortManager();
+                        }
                     }
                 }
                 return instance;
