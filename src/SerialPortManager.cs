@@ -314,12 +314,12 @@ namespace ClickerUtilityLibrary.Comm
                                     {
                                         int headSignLen = mCurrentProtocol.StartOfPacketNumBytes;
                                         byte[] temp = new byte[headSignLen];
-                                        for (int j = 0; j < headSignLen; j++)
+                                        lock (mReadBufferLock)
                                         {
-                                            // Reads mReadList outside mReadBufferLock while the
-                                            // DataReceived handler may be appending on another
-                                            // thread; only the removals below take the lock.
-                                            temp[j] = (byte)mReadList[j];
+                                            for (int j = 0; j < headSignLen; j++)
+                                            {
+                                                temp[j] = (byte)mReadList[j];
+                                            }
                                         }
 
                                         if (mCurrentProtocol.IsStartOfPacket(temp))
@@ -343,9 +343,12 @@ namespace ClickerUtilityLibrary.Comm
                                 case PacketReceiveStateMachine.ParseHeader:
                                     if (mReadList.Count > mCurrentReceivingPacket.HeaderSize)
                                     {
-                                        for (int i = 0; i < mCurrentReceivingPacket.HeaderSize; i++)
+                                        lock (mReadBufferLock)
                                         {
-                                            mCurrentReceivingPacket.RawPacket[i] = (byte)mReadList[i];
+                                            for (int i = 0; i < mCurrentReceivingPacket.HeaderSize; i++)
+                                            {
+                                                mCurrentReceivingPacket.RawPacket[i] = (byte)mReadList[i];
+                                            }
                                         }
 
                                         if (!mCurrentProtocol.IsHeaderValid(mCurrentReceivingPacket))
@@ -377,9 +380,12 @@ namespace ClickerUtilityLibrary.Comm
                                         // Only the body is copied here; the header bytes are still
                                         // in RawPacket from the ParseHeader step and are not read
                                         // again.
-                                        for (int i = mCurrentReceivingPacket.HeaderSize; i < mCurrentReceivingPacket.Length; i++)
+                                        lock (mReadBufferLock)
                                         {
-                                            mCurrentReceivingPacket.RawPacket[i] = (byte)mReadList[i];
+                                            for (int i = mCurrentReceivingPacket.HeaderSize; i < mCurrentReceivingPacket.Length; i++)
+                                            {
+                                                mCurrentReceivingPacket.RawPacket[i] = (byte)mReadList[i];
+                                            }
                                         }
 
                                         if (!mCurrentProtocol.IsPacketValid(mCurrentReceivingPacket))
