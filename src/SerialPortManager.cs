@@ -318,7 +318,7 @@ namespace ClickerUtilityLibrary.Comm
                                         {
                                             for (int j = 0; j < headSignLen; j++)
                                             {
-                                                temp[j] = (byte)mReadList[j];
+                                                temp[j] = mReadList[j];
                                             }
                                         }
 
@@ -347,7 +347,7 @@ namespace ClickerUtilityLibrary.Comm
                                         {
                                             for (int i = 0; i < mCurrentReceivingPacket.HeaderSize; i++)
                                             {
-                                                mCurrentReceivingPacket.RawPacket[i] = (byte)mReadList[i];
+                                                mCurrentReceivingPacket.RawPacket[i] = mReadList[i];
                                             }
                                         }
 
@@ -384,7 +384,7 @@ namespace ClickerUtilityLibrary.Comm
                                         {
                                             for (int i = mCurrentReceivingPacket.HeaderSize; i < mCurrentReceivingPacket.Length; i++)
                                             {
-                                                mCurrentReceivingPacket.RawPacket[i] = (byte)mReadList[i];
+                                                mCurrentReceivingPacket.RawPacket[i] = mReadList[i];
                                             }
                                         }
 
