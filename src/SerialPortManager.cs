@@ -273,7 +273,7 @@ namespace ClickerUtilityLibrary.Comm
             {
                 if (isError)
                 {
-                    mReadList.RemoveRange(0,2);
+                    mReadList.RemoveRange(0, mCurrentProtocol.StartOfPacketNumBytes);
                 }
                 else
                 {
